@@ -81,7 +81,7 @@ namespace BuildStats
         private void OnDestroy()
         {
             StatsSync.SaveNow();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }
