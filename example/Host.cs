@@ -78,7 +78,7 @@ namespace BuildStats.Example
                     }
                     break;
                 case "object":
-                    Leave(a[1], a[2], Made(a[2], 1, long.Parse(a[3]), a[4], a.Length > 5 ? int.Parse(a[5]) : 1));
+                    PutInWorld(a[1], a[2], Made(a[2], 1, long.Parse(a[3]), a[4], a.Length > 5 ? int.Parse(a[5]) : 1));
                     break;
                 case "player":
                     Player.m_localPlayer = new Player(long.Parse(a[1]), a[2]);
@@ -225,7 +225,7 @@ namespace BuildStats.Example
         private static ZDO InWorld(string prefab) => ZDOMan.instance.CreateNewZDO(prefab.GetStableHashCode());
 
         // A crafted item left in the world: in a chest, on a stand, or lying on the ground.
-        private static void Leave(string where, string name, ItemDrop.ItemData item)
+        private static void PutInWorld(string where, string name, ItemDrop.ItemData item)
         {
             switch (where)
             {

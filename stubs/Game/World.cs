@@ -165,14 +165,14 @@ public class ZRoutedRpc
 
     private const long Everybody = 0L;
     private const long ServerID = 1L;
-    private const long PlayerID = 2L;
+    private const long ClientID = 2L;
 
     private readonly Dictionary<string, Action<long, ZPackage>> _handlers = new Dictionary<string, Action<long, ZPackage>>();
     private readonly long _id;
 
     public ZRoutedRpc(bool server)
     {
-        _id = server ? ServerID : PlayerID;
+        _id = server ? ServerID : ClientID;
     }
 
     public void Register<T>(string name, Action<long, T> handler) where T : ZPackage => _handlers[name] = (from, pkg) => handler(from, (T)pkg);
