@@ -60,7 +60,6 @@ namespace BuildStats
         {
             internal Recipe Recipe;
             internal ItemDrop.ItemData Upgrade;
-            internal int Quality;
             internal int Before;
         }
 
@@ -79,7 +78,6 @@ namespace BuildStats
             {
                 Recipe = recipe,
                 Upgrade = upgrade,
-                Quality = upgrade != null ? upgrade.m_quality + 1 : 1,
                 Before = upgrade != null ? upgrade.m_quality : player.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name),
             };
         }
@@ -99,11 +97,13 @@ namespace BuildStats
             {
                 return;
             }
+            // An upgrade takes the materials of the quality it reached; a new item is of quality 1.
+            int quality = __state.Upgrade != null ? after : 1;
             foreach (Piece.Requirement material in __state.Recipe.m_resources)
             {
                 if (material?.m_resItem != null)
                 {
-                    StatsSync.Record(Category.CraftMaterials, material.m_resItem.m_itemData.m_shared.m_name, material.GetAmount(__state.Quality));
+                    StatsSync.Record(Category.CraftMaterials, material.m_resItem.m_itemData.m_shared.m_name, material.GetAmount(quality));
                 }
             }
             if (__state.Upgrade != null)
