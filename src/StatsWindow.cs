@@ -96,6 +96,7 @@ internal static class StatsWindow
     private static List<Row> _rows = new List<Row>();
     private static Row _totals;
     private static Rect _rect;
+    private static bool _centered;
 
     private static bool CanOpen()
     {
@@ -236,9 +237,10 @@ internal static class StatsWindow
             FitWidth(w);
         }
 
-        if (_rect.x <= 0f && _rect.y <= 0f)
+        if (!_centered)
         {
             // First time: right in the middle of the screen.
+            _centered = true;
             _rect.position = new Vector2((w - _rect.width) / 2f, (h - _rect.height) / 2f);
         }
 
