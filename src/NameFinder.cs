@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 
 namespace BuildStats
 {
@@ -13,9 +14,9 @@ namespace BuildStats
         };
 
         // Read off the world; the first name found for an account is the one kept.
-        internal static System.Collections.Generic.Dictionary<long, string> FromWorld()
+        internal static Dictionary<long, string> FromWorld()
         {
-            var names = new System.Collections.Generic.Dictionary<long, string>();
+            var names = new Dictionary<long, string>();
             IEnumerable objects = Backfill.WorldObjects();
             if (objects == null)
             {
@@ -42,9 +43,9 @@ namespace BuildStats
         }
 
         // Names of the players who are online now.
-        internal static System.Collections.Generic.Dictionary<long, string> FromOnlinePlayers()
+        internal static Dictionary<long, string> FromOnlinePlayers()
         {
-            var names = new System.Collections.Generic.Dictionary<long, string>();
+            var names = new Dictionary<long, string>();
             if (ZNet.instance == null || ZDOMan.instance == null)
             {
                 return names;
@@ -65,7 +66,7 @@ namespace BuildStats
             return names;
         }
 
-        private static void Note(System.Collections.Generic.Dictionary<long, string> names, long id, string name)
+        private static void Note(Dictionary<long, string> names, long id, string name)
         {
             if (id != 0 && !string.IsNullOrEmpty(name) && !names.ContainsKey(id))
             {

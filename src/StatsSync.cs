@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -257,7 +258,7 @@ namespace BuildStats
             SaveNow();
         }
 
-        private static void NameUnknowns(System.Collections.Generic.Dictionary<long, string> names)
+        private static void NameUnknowns(Dictionary<long, string> names)
         {
             if (_world == null || names.Count == 0)
             {

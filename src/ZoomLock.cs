@@ -9,8 +9,8 @@ namespace BuildStats;
 [HarmonyPatch]
 internal static class ZoomLock
 {
-    private static readonly HarmonyLib.AccessTools.FieldRef<GameCamera, float> CameraDistance =
-        HarmonyLib.AccessTools.FieldRefAccess<GameCamera, float>("m_distance");
+    private static readonly AccessTools.FieldRef<GameCamera, float> CameraDistance =
+        AccessTools.FieldRefAccess<GameCamera, float>("m_distance");
 
     [HarmonyPatch(typeof(GameCamera), "UpdateCamera")]
     [HarmonyPrefix]
