@@ -123,7 +123,7 @@ namespace BuildStats
         internal static StatsStore ScanInventory(Player player)
         {
             var store = new StatsStore();
-            Inventory inventory = ((Humanoid)player)?.GetInventory();
+            Inventory inventory = player?.GetInventory();
             if (inventory == null)
             {
                 return store;

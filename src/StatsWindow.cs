@@ -453,7 +453,7 @@ internal static class StatsWindow
 
         // The style is compared by reference to pick the matching "on" style for the name column
         // or a number column.
-        if (GUILayout.Button(text, on ? (object)style == Styles.Header ? Styles.HeaderOn : Styles.HeaderNumOn : style, options))
+        if (GUILayout.Button(text, on ? style == Styles.Header ? Styles.HeaderOn : Styles.HeaderNumOn : style, options))
             _nextSort = sortKey;
     }
 
