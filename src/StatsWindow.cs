@@ -491,8 +491,8 @@ internal static class StatsWindow
         StatsStore store = StatsSync.View;
 
         // Named players first, then those known only by id.
-        var named = store.Players.Where(p => !p.StartsWith("id:")).ToList();
-        var unnamed = store.Players.Where(p => p.StartsWith("id:")).ToList();
+        var named = store.Players.Where(p => !p.StartsWith(Backfill.IdPrefix)).ToList();
+        var unnamed = store.Players.Where(p => p.StartsWith(Backfill.IdPrefix)).ToList();
         _players = named.Concat(unnamed).ToArray();
         // Unknown players are numbered by their order in the store, so "Unknown 1" can label a
         // different id once the list changes.
