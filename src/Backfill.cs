@@ -44,14 +44,14 @@ namespace BuildStats
                     continue; // The ground, trees, ores, dungeons: not built by a player.
                 }
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
-                Piece architecture = prefab != null ? prefab.GetComponent<Piece>() : null;
-                if (architecture == null || architecture.m_resources == null || architecture.m_resources.Length == 0)
+                Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+                if (piece == null || piece.m_resources == null || piece.m_resources.Length == 0)
                 {
                     continue;
                 }
                 string builder = IdPrefix + creator;
-                store.Add(builder, Category.Built, architecture.m_name, 1);
-                foreach (Piece.Requirement material in architecture.m_resources)
+                store.Add(builder, Category.Built, piece.m_name, 1);
+                foreach (Piece.Requirement material in piece.m_resources)
                 {
                     if (material?.m_resItem != null)
                     {
